@@ -9,7 +9,8 @@ using System.Windows.Forms;
 /// </summary>
 internal sealed class ReleaseFeed
 {
-    private const string StableUrl = "https://updates.example/client-updates/";
+    private static readonly string StableUrl =
+        System.Configuration.ConfigurationManager.AppSettings["UpdateUrl"] ?? "https://updates.example/client-updates/";
     private const string IndexName = "stable.bin";
     /// <summary>
     /// 3 MiB (3,145,728 bytes). This caps both the cache file on disk and the decompressed index

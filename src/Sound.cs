@@ -99,3 +99,12 @@ internal sealed class AlertSetting
         }
     }
 }
+
+/// <summary>Reads the game's sound options, which the client keeps as one JSON object.</summary>
+internal static class BoardMixer
+{
+    internal static Dictionary<string, object> ReadMix(string file)
+    {
+        return new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(File.ReadAllText(file));
+    }
+}
