@@ -9,7 +9,6 @@ using Xunit;
 
 // The launcher's client root is its own folder, here the test output folder, so the tests share it.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 /// <summary>Lays out the stand-in client of stubs/ in the client root, and the release folders beside it.</summary>
 static class StandInClient
 {
@@ -78,12 +77,12 @@ static class StandInClient
     }
 
     /// <summary>Runs the window's messages until the condition holds.</summary>
-    internal static void Pump(Func<bool> done, int seconds = 20)
+    internal static void Pump(Func<bool> done, int seconds = 20, Func<string> state = null)
     {
         var clock = Stopwatch.StartNew();
         while (!done())
         {
-            Assert.True(clock.Elapsed.TotalSeconds < seconds, "Timed out waiting for the window.");
+            Assert.True(clock.Elapsed.TotalSeconds < seconds, "Timed out waiting for the window: " + (state == null ? "" : state()));
             Application.DoEvents();
             Thread.Sleep(10);
         }
@@ -92,9 +91,12 @@ static class StandInClient
     /// <summary>The window as the program builds it, shown, after its first check.</summary>
     internal static DrareNix OpenWindow()
     {
+        // As under Application.Run, the window's awaits come back to its own thread.
+        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
         var window = new DrareNix();
         window.Show();
-        Pump(() => Field<bool>(window, "busy") == false && !Status(window).StartsWith("Checking"));
+        Pump(() => Field<bool>(window, "busy") == false && !Status(window).StartsWith("Checking"), 20,
+            () => Field<bool>(window, "busy") + " " + Status(window) + " " + window.Visible + " " + window.IsHandleCreated);
         return window;
     }
 

@@ -9,7 +9,29 @@ using Xunit;
 
 public class WindowTests
 {
-    static void OnWindow(DrareNix window, Action action) { window.Invoke(action); }
+    /// <summary>
+    /// The program in an application domain of its own, as the launcher runs in a process of its own:
+    /// its Application.Run, synchronization context and exit stay there.
+    /// </summary>
+    public sealed class Program : MarshalByRefObject
+    {
+        DrareNix window;
+        Thread thread;
+        object exit;
+
+        public bool Start()
+        {
+            thread = new Thread(() => exit = typeof(DrareNix).Assembly.EntryPoint.Invoke(null, new object[] { new string[0] }));
+            thread.Start();
+            return SpinWait.SpinUntil(() => (window = Application.OpenForms.OfType<DrareNix>().FirstOrDefault()) != null, 20000);
+        }
+
+        public string Status { get { return StandInClient.Status(window); } }
+        public bool Open { get { return !window.IsDisposed; } }
+        public void Close() { window.Invoke(new Action(window.Close)); }
+        public void Click(string text) { window.Invoke(new Action(() => StandInClient.Click(window, text))); }
+        public object Exit() { return thread.Join(20000) ? exit : "running"; }
+    }
 
     [Fact]
     public void Window_starts_from_the_program_refuses_a_close_while_checking_and_opens_site_links()
@@ -25,28 +47,31 @@ public class WindowTests
         // An update server that accepts and never answers holds the first check open.
         var stalled = new TcpListener(IPAddress.Loopback, 18480);
         stalled.Start();
-        object exit = null;
-        var program = new Thread(() => exit = typeof(DrareNix).Assembly.EntryPoint.Invoke(null, new object[] { new string[0] }));
-        program.Start();
-        using (TcpClient request = stalled.AcceptTcpClient())
+        AppDomain domain = AppDomain.CreateDomain("DrareNix", null, AppDomain.CurrentDomain.SetupInformation);
+        try
         {
-            DrareNix window = null;
-            SpinWait.SpinUntil(() => (window = Application.OpenForms.OfType<DrareNix>().FirstOrDefault()) != null, 20000);
-            Assert.NotNull(window);
-            Assert.True(SpinWait.SpinUntil(() => StandInClient.Status(window).StartsWith("Checking for online updates"), 20000), StandInClient.Status(window));
-            OnWindow(window, window.Close);
-            Assert.False(window.IsDisposed);
-            request.Client.Close();
-            stalled.Stop();
-            Assert.True(SpinWait.SpinUntil(() => StandInClient.Status(window).StartsWith("Unable to reach the DalnoTec update server"), 20000), StandInClient.Status(window));
-            OnWindow(window, () => StandInClient.Click(window, "Register"));
-            // Debian's Mono 6.8 no longer hands URLs to xdg-open, and then the status tells why.
-            Assert.True(SpinWait.SpinUntil(() => File.Exists(opened) && File.ReadAllText(opened).Trim() == "https://dalnotec.com/register/"
-                || StandInClient.Status(window).StartsWith("Unable to open website: "), 20000), StandInClient.Status(window));
-            OnWindow(window, window.Close);
+            var program = (Program)domain.CreateInstanceAndUnwrap(typeof(Program).Assembly.FullName, typeof(Program).FullName);
+            Assert.True(program.Start());
+            using (TcpClient request = stalled.AcceptTcpClient())
+            {
+                Assert.True(SpinWait.SpinUntil(() => program.Status.StartsWith("Checking for online updates"), 20000), program.Status);
+                program.Close();
+                Assert.True(program.Open);
+                request.Client.Close();
+                stalled.Stop();
+                Assert.True(SpinWait.SpinUntil(() => program.Status.StartsWith("Unable to reach the DalnoTec update server"), 20000), program.Status);
+                program.Click("Register");
+                // Debian's Mono 6.8 no longer hands URLs to xdg-open, and then the status tells why.
+                Assert.True(SpinWait.SpinUntil(() => File.Exists(opened) && File.ReadAllText(opened).Trim() == "https://dalnotec.com/register/"
+                    || program.Status.StartsWith("Unable to open website: "), 20000), program.Status);
+                program.Close();
+            }
+            Assert.Equal(0, program.Exit());
         }
-        Assert.True(program.Join(20000));
-        Assert.Equal(0, exit);
-        Directory.Delete(tools, true);
+        finally
+        {
+            AppDomain.Unload(domain);
+            Directory.Delete(tools, true);
+        }
     }
 }
