@@ -21,7 +21,8 @@ public class LaunchTests
         try
         {
             Assert.Equal(0, LaunchClient());
-            Process game = Games().Single();
+            Process game = null;
+            Assert.True(System.Threading.SpinWait.SpinUntil(() => (game = Games().SingleOrDefault()) != null, 5000));
             Assert.Equal(Path.Combine(StandInClient.Root, "main.exe"), game.MainModule.FileName);
             Assert.Equal(ProcessPriorityClass.High, game.PriorityClass);
             StandInClient.StopGames();

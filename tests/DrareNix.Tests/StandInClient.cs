@@ -62,7 +62,10 @@ static class StandInClient
 
     internal static Process StartGame(string folder)
     {
-        return Process.Start(new ProcessStartInfo(Path.Combine(folder, "main.exe")) { UseShellExecute = false });
+        Process game = Process.Start(new ProcessStartInfo(Path.Combine(folder, "main.exe")) { UseShellExecute = false });
+        // The started process carries its own name once it has executed main.exe.
+        Assert.True(SpinWait.SpinUntil(() => Process.GetProcessesByName("main").Any(process => process.Id == game.Id), 5000));
+        return game;
     }
 
     internal static void StopGames()
