@@ -3,6 +3,7 @@
 // key, the pair of the launcher's embedded GrandReleasePublicKey; "serve" answers the launcher's
 // requests for that folder on 127.0.0.1, with patches made by the launcher's own FileDelta.Write.
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
@@ -152,12 +153,22 @@ public static class UpdateServer
         finally { response.Close(); }
     }
 
+    /// <summary>Each published copy's hash, kept until the copy is written again.</summary>
+    static readonly ConcurrentDictionary<string, KeyValuePair<DateTime, string>> Hashes =
+        new ConcurrentDictionary<string, KeyValuePair<DateTime, string>>();
+
     /// <summary>A file with that SHA-256 from any published version, or null.</summary>
     static string Published(string release, string sha256)
     {
         foreach (string version in Directory.GetDirectories(release))
             foreach (string file in Directory.GetFiles(version, "*", SearchOption.AllDirectories))
-                if (string.Equals(Hash(file), sha256, StringComparison.OrdinalIgnoreCase)) return file;
+            {
+                DateTime written = File.GetLastWriteTimeUtc(file);
+                KeyValuePair<DateTime, string> known;
+                if (!Hashes.TryGetValue(file, out known) || known.Key != written)
+                    Hashes[file] = known = new KeyValuePair<DateTime, string>(written, Hash(file));
+                if (string.Equals(known.Value, sha256, StringComparison.OrdinalIgnoreCase)) return file;
+            }
         return null;
     }
 
