@@ -39,13 +39,6 @@ public static class UpdateServer
         return 2;
     }
 
-    static string Hash(string file)
-    {
-        using (var stream = File.OpenRead(file))
-        using (var sha = SHA256.Create())
-            return BitConverter.ToString(sha.ComputeHash(stream)).Replace("-", "");
-    }
-
     /// <summary>
     /// Copies every file of client into release/version and writes stable.json and stable.sig. The
     /// three core names go to coreFiles, the paths the launcher lists in ArchiveBasePaths to
@@ -63,7 +56,7 @@ public static class UpdateServer
         foreach (string file in Directory.GetFiles(root, "*", SearchOption.AllDirectories).OrderBy(f => f, StringComparer.Ordinal))
         {
             string path = file.Substring(root.Length).Replace(Path.DirectorySeparatorChar, '/');
-            var entry = new Dictionary<string, string> { { "path", path }, { "sha256", Hash(file) } };
+            var entry = new Dictionary<string, string> { { "path", path }, { "sha256", ClientFiles.Hash(file) } };
             (CoreNames.Contains(path, StringComparer.OrdinalIgnoreCase) ? coreFiles
                 : basePaths.Contains(path) ? baseFiles : files).Add(entry);
             string copy = Path.Combine(release, version, path);
@@ -166,7 +159,7 @@ public static class UpdateServer
                 DateTime written = File.GetLastWriteTimeUtc(file);
                 KeyValuePair<DateTime, string> known;
                 if (!Hashes.TryGetValue(file, out known) || known.Key != written)
-                    Hashes[file] = known = new KeyValuePair<DateTime, string>(written, Hash(file));
+                    Hashes[file] = known = new KeyValuePair<DateTime, string>(written, ClientFiles.Hash(file));
                 if (string.Equals(known.Value, sha256, StringComparison.OrdinalIgnoreCase)) return file;
             }
         return null;
