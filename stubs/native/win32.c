@@ -279,7 +279,6 @@ BOOL EnumDisplaySettingsW(const WCHAR *device, uint32_t mode, DEVMODEW *out)
             count++;
         }
     if (!listed) { modes[count][0] = width; modes[count][1] = height; count++; }
-    if (mode == 0xFFFFFFFFu) { modes[0][0] = width; modes[0][1] = height; mode = 0; }
     if (mode >= (uint32_t)count) return 0;
     out->dmBitsPerPel = 32;
     out->dmPelsWidth = modes[mode][0];
