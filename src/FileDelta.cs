@@ -1,10 +1,6 @@
 using System;
 using System.IO;
 using System.Text;
-using System.Windows.Forms;
-using System.Drawing.Drawing2D;
-using System.Media;
-using System.Runtime.CompilerServices;
 
 /// <summary>
 /// Patch layout: magic, target length, then (start, count, bytes) records in ascending order, ended
