@@ -358,7 +358,7 @@ internal sealed class DrareNix : Form
             double now = animationTime.Elapsed.TotalSeconds;
             // Ticks at 33 ms can land twice in one 1/30 s slot. For example, 1.05 s gives frame
             // 31, and a second tick in the same slot is skipped.
-            long frame = (long)(now * 30);
+            long frame = (long)(now * SealArtwork.FramesPerSecond);
             if (frame == previousFrame) return;
             previousFrame = frame;
             frameTime = now;
@@ -414,7 +414,7 @@ internal sealed class DrareNix : Form
         if (ClientSize.Width < 1 || ClientSize.Height < 1 || WindowState == FormWindowState.Minimized) return;
         // Fits the 1024×674 window. For example, a 1536×1011 client gives scale 1.5 and a 1536×867
         // scene.
-        double scale = Math.Min(ClientSize.Width / 1024.0, ClientSize.Height / 674.0);
+        double scale = Math.Min((double)ClientSize.Width / SceneWidth, (double)ClientSize.Height / WindowHeight);
         sceneSize = new Size((int)Math.Round(SceneWidth * scale), (int)Math.Round(SceneHeight * scale));
         for (int index = 0; index < siteButtons.Length; index++)
             Place(siteButtons[index], 22 + 73 * index, 17, 71, 23);

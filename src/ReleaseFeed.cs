@@ -177,15 +177,15 @@ internal sealed class ReleaseFeed
         {
             // Very large changed files usually retain a valid compressed range for small edits. Use it only
             // for such files: the full archive remains smaller for ordinary small-file updates.
-            if (basisHash != null && new System.IO.FileInfo(basis).Length >= 262144L && TryStageDelta(file, basis, basisHash, destination)) return;
-            // Full files are addressed by their own hash and may decompress to at most 512 MiB,
-            // matching FileDelta.MaximumSize.
+            if (basisHash != null && new System.IO.FileInfo(basis).Length >= FileDelta.MinimumSize && TryStageDelta(file, basis, basisHash, destination)) return;
+            // Full files are addressed by their own hash and may decompress to at most
+            // FileDelta.MaximumSize, 512 MiB.
             var url = new Uri(remoteDirectory, "files/" + file.sha256 + ".bin");
             using (var response = Request(url))
             using (var stream = response.GetResponseStream())
             using (var decoded = new System.IO.Compression.GZipStream(stream, System.IO.Compression.CompressionMode.Decompress))
             using (var output = new System.IO.FileStream(destination, System.IO.FileMode.CreateNew, System.IO.FileAccess.Write))
-                CopyLimited(decoded, output, 512 * 1024 * 1024);
+                CopyLimited(decoded, output, FileDelta.MaximumSize);
         }
         if (!string.Equals(ClientFiles.Hash(destination), file.sha256, StringComparison.Ordinal))
             throw new System.IO.InvalidDataException("Update file failed verification: " + file.path);
