@@ -14,7 +14,7 @@ internal sealed class DrareNix : Form
 {
     const int SceneWidth = 1024, SceneHeight = 578, WindowHeight = 674;
     readonly Label status = new Label();
-    readonly Button play, verify, settings;
+    readonly SealButton play, verify, settings;
     readonly Button[] siteButtons = new Button[4];
     readonly Panel settingsPanel = new Panel();
     readonly ComboBox fps = Theme.Combo(200, 58, 120), resolution = Theme.Combo(160, 102, 160);
@@ -35,7 +35,7 @@ internal sealed class DrareNix : Form
     readonly SealArtwork artwork = new SealArtwork();
     readonly Stopwatch animationTime = Stopwatch.StartNew();
     double frameTime;
-    readonly System.Windows.Forms.Timer animation = new System.Windows.Forms.Timer {};
+    readonly System.Windows.Forms.Timer animation = new System.Windows.Forms.Timer();
     Size sceneSize;
     readonly SealButton close = new SealButton("×", SealStyle.Link);
     readonly SealButton minimize = new SealButton("−", SealStyle.Link);
@@ -178,7 +178,7 @@ internal sealed class DrareNix : Form
         if (!IsHandleCreated || IsDisposed || Interlocked.Exchange(ref reportedPercent, value) == value) return;
         Action update = delegate
         {
-            displayedPercent = value; ((SealButton)play).SetProgress(value); RefreshStatus(); };
+            displayedPercent = value; play.SetProgress(value); RefreshStatus(); };
         if (InvokeRequired) BeginInvoke(update); else update();
     }
 
@@ -268,7 +268,7 @@ internal sealed class DrareNix : Form
                 }
                 finally
                 {
-                    if (process != null) ((IDisposable)process).Dispose();
+                    if (process != null) process.Dispose();
                 }
             });
             if (result == 2) throw new IOException("Client files changed before launch. Try Play again.");
@@ -347,7 +347,7 @@ internal sealed class DrareNix : Form
     void InitializeSeal()
     {
         Controls.Add(realmName);
-        SealButton[] actions = { (SealButton)play, (SealButton)settings, (SealButton)verify };
+        SealButton[] actions = { play, settings, verify };
         long previousFrame = -1;
         animation.Interval = 33;
         animation.Tick += delegate
@@ -424,17 +424,15 @@ internal sealed class DrareNix : Form
         // The window shape is the scene down to the middle of PLAY, plus the three round buttons.
         // The old region is disposed only after it has been replaced.
         Region region = new Region(new Rectangle(0, 0, sceneSize.Width, play.Top + play.Height / 2));
-        {
-            Button[] ovals = { settings, play, verify };
-            foreach (Button oval in ovals)
-                using (var path = new System.Drawing.Drawing2D.GraphicsPath())
-                { path.AddEllipse(oval.Bounds); region.Union(path); }
-            Region old = Region;
-            Region = region;
-            if (old != null) old.Dispose();
-            settingsPanel.Location = new Point((sceneSize.Width - settingsPanel.Width) / 2,
-                (sceneSize.Height - settingsPanel.Height) / 2);
-        }
+        Button[] ovals = { settings, play, verify };
+        foreach (Button oval in ovals)
+            using (var path = new System.Drawing.Drawing2D.GraphicsPath())
+            { path.AddEllipse(oval.Bounds); region.Union(path); }
+        Region old = Region;
+        Region = region;
+        if (old != null) old.Dispose();
+        settingsPanel.Location = new Point((sceneSize.Width - settingsPanel.Width) / 2,
+            (sceneSize.Height - settingsPanel.Height) / 2);
     }
 
     protected override void Dispose(bool disposing)
