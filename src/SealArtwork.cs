@@ -79,15 +79,14 @@ internal sealed class SealArtwork : IDisposable
             // The medallion diameter is 400/1024 of the width, centred horizontally with its
             // centre 214/578 of the way down. The crest fits within 21.1% by 43.8% on the same
             // centre and keeps its aspect.
-            float sourceMedallion = width * 400f / 1024f;
-            float sourceMedallionY = height * 214f / 578f;
-            float diameter = sourceMedallion;
+            float diameter = width * 400f / 1024f;
+            float medallionY = height * 214f / 578f;
             g.DrawImage(Medallion, new RectangleF((width - diameter) / 2f,
-                sourceMedallionY - diameter / 2f, diameter, diameter));
-            float sealScale = Math.Min(width * .211f / crest.Width, height * .438f / crest.Height);
-            float w = crest.Width * sealScale, hh = crest.Height * sealScale;
-            g.DrawImage(crest, new RectangleF((width - w) / 2, sourceMedallionY - hh / 2,
-                w, hh));
+                medallionY - diameter / 2f, diameter, diameter));
+            float crestScale = Math.Min(width * .211f / crest.Width, height * .438f / crest.Height);
+            float w = crest.Width * crestScale, h = crest.Height * crestScale;
+            g.DrawImage(crest, new RectangleF((width - w) / 2, medallionY - h / 2,
+                w, h));
         }
         List<MetalPixel> buffer = new List<MetalPixel>();
         columns = new int[width + 1];
@@ -99,10 +98,10 @@ internal sealed class SealArtwork : IDisposable
             for (int i = x; i < pixels.Length; i += width)
             {
                 int v = pixels[i];
-                int r = (v >> 16) & 255, gg = (v >> 8) & 255, b = v & 255;
+                int r = (v >> 16) & 255, g = (v >> 8) & 255, b = v & 255;
                 // Warm pixels count as metal, at full weight once red leads blue by 84, green
                 // leads blue by 38 and red reaches 137. Pixels below 0.02 are skipped.
-                double mask = Unit((r - b - 18) / 66.0) * Unit((gg - b - 6) / 32.0) *
+                double mask = Unit((r - b - 18) / 66.0) * Unit((g - b - 6) / 32.0) *
                     Unit((r - 42) / 95.0);
                 // Each stored boost stays below its channel's headroom (255 minus its value), so
                 // adding it scaled by shine/256 never carries into the next channel.
@@ -110,7 +109,7 @@ internal sealed class SealArtwork : IDisposable
                 {
                     Index = i, Base = v,
                     R = (byte)((255 - r) * mask * 0.76),
-                    G = (byte)((255 - gg) * mask * 0.65),
+                    G = (byte)((255 - g) * mask * 0.65),
                     B = (byte)((255 - b) * mask * 0.43)
                 });
             }

@@ -86,14 +86,14 @@ internal sealed class SealButton : Button
     {
         using (Bitmap source = SealArtwork.Load("ObsidianButton"))
         {
-            int outer = source.Width, iw = source.Height;
+            int width = source.Width, height = source.Height;
             // Nine-slice: 64-pixel source borders are drawn into 32-pixel ones, which thins the
             // frame while keeping its size. The source must be at least 128 pixels each way.
-            int[] sx = { 0, 64, outer - 64, outer };
-            int[] sy = { 0, 64, iw - 64, iw };
-            int[] dx = { 0, 32, outer - 32, outer };
-            int[] dy = { 0, 32, iw - 32, iw };
-            Bitmap result = new Bitmap(outer, iw, PixelFormat.Format32bppPArgb);
+            int[] sx = { 0, 64, width - 64, width };
+            int[] sy = { 0, 64, height - 64, height };
+            int[] dx = { 0, 32, width - 32, width };
+            int[] dy = { 0, 32, height - 32, height };
+            Bitmap result = new Bitmap(width, height, PixelFormat.Format32bppPArgb);
             using (Graphics g = Graphics.FromImage(result))
             using (ImageAttributes attributes = new ImageAttributes())
             {
@@ -252,20 +252,18 @@ internal sealed class SealButton : Button
         Rectangle label = isPlay ? Rectangle.FromLTRB(56, 731, 419, 855) :
             settings ? Rectangle.FromLTRB(483, 731, 1009, 855) :
             Rectangle.FromLTRB(1066, 731, 1505, 855);
-        const float iconCenterY = 0.405f;
         Bitmap face = new Bitmap(Width, Height, PixelFormat.Format32bppPArgb);
         using (Graphics g = Graphics.FromImage(face))
         {
             g.InterpolationMode = InterpolationMode.HighQualityBicubic;
             g.PixelOffsetMode = PixelOffsetMode.HighQuality;
-            float iconTop = .262f;
             // Play centres its crest at 0.432 and its label at 0.682 of the height; the others use
             // 0.405 and 0.655.
             DrawEngraving(g, isPlay ? playCrest : engravedControls, icon,
                 .40f, isPlay ? .34f : .32f,
-                isPlay ? iconTop + .17f : iconCenterY);
+                isPlay ? .432f : .405f);
             DrawEngraving(g, engravedControls, label, isPlay ? .43f : .56f, isPlay ? .112f : .12f,
-                isPlay ? iconTop + .34f + .024f + .056f : .655f);
+                isPlay ? .682f : .655f);
         }
         return face;
     }
