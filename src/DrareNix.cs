@@ -14,7 +14,7 @@ internal sealed class DrareNix : Form
 {
     const int SceneWidth = 1024, SceneHeight = 578, WindowHeight = 674;
     readonly Label status = new Label();
-    readonly SealButton play, verify, settings;
+    readonly SealButton play, repair, settings;
     readonly Button[] siteButtons = new Button[4];
     readonly Panel settingsPanel = new Panel();
     readonly ComboBox fps = Theme.Combo(200, 58, 120), resolution = Theme.Combo(160, 102, 160);
@@ -75,9 +75,9 @@ internal sealed class DrareNix : Form
         status.Text = statusMessage;
         play = new SealButton("PLAY", SealStyle.Play);
         play.Click += async delegate { await Launch(); }; Controls.Add(play);
-        verify = new SealButton("REPAIR", SealStyle.Round);
-        verify.Click += async delegate { await RunCheck("Checking files for repair"); };
-        Controls.Add(verify);
+        repair = new SealButton("REPAIR", SealStyle.Round);
+        repair.Click += async delegate { await RunCheck("Checking files for repair"); };
+        Controls.Add(repair);
         settings = new SealButton("SETTINGS", SealStyle.Round);
         settings.Click += delegate { ToggleSettings(); }; Controls.Add(settings);
         settingsPanel.Size = new Size(634, 340); settingsPanel.BorderStyle = BorderStyle.FixedSingle;
@@ -182,7 +182,7 @@ internal sealed class DrareNix : Form
         if (InvokeRequired) BeginInvoke(update); else update();
     }
 
-    void SetBusy(bool value) { busy = value; play.Enabled = verify.Enabled = settings.Enabled = !value; RefreshStatus(); }
+    void SetBusy(bool value) { busy = value; play.Enabled = repair.Enabled = settings.Enabled = !value; RefreshStatus(); }
 
     [DllImport("user32.dll")] static extern IntPtr GetForegroundWindow();
 
@@ -347,7 +347,7 @@ internal sealed class DrareNix : Form
     void InitializeSeal()
     {
         Controls.Add(realmName);
-        SealButton[] actions = { play, settings, verify };
+        SealButton[] actions = { play, settings, repair };
         long previousFrame = -1;
         animation.Interval = 33;
         animation.Tick += delegate
@@ -419,12 +419,12 @@ internal sealed class DrareNix : Form
         for (int index = 0; index < siteButtons.Length; index++)
             Place(siteButtons[index], 22 + 73 * index, 17, 71, 23);
         Place(minimize, 939, 15, 30, 26); Place(close, 973, 15, 30, 26);
-        Place(play, 412, 472, 200, 200); Place(settings, 300, 522, 100, 100); Place(verify, 624, 522, 100, 100);
+        Place(play, 412, 472, 200, 200); Place(settings, 300, 522, 100, 100); Place(repair, 624, 522, 100, 100);
         Place(realmName, 140, 400, 744, 25); Place(status, 140, 428, 744, 24);
         // The window shape is the scene down to the middle of PLAY, plus the three round buttons.
         // The old region is disposed only after it has been replaced.
         Region region = new Region(new Rectangle(0, 0, sceneSize.Width, play.Top + play.Height / 2));
-        Button[] ovals = { settings, play, verify };
+        Button[] ovals = { settings, play, repair };
         foreach (Button oval in ovals)
             using (var path = new System.Drawing.Drawing2D.GraphicsPath())
             { path.AddEllipse(oval.Bounds); region.Union(path); }

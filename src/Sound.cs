@@ -21,17 +21,17 @@ internal sealed class GameSound
     public bool Muted { get { return (bool)Read()["MasterMute"]; } }
     public void SetMute(bool muted, string backup)
     {
-        Dictionary<string, object> c = Read();
+        Dictionary<string, object> options = Read();
         // An unchanged value writes nothing, so neither the file nor its backup is touched.
-        if ((bool)c["MasterMute"] == muted) return;
-        c["MasterMute"] = muted;
+        if ((bool)options["MasterMute"] == muted) return;
+        options["MasterMute"] = muted;
         // The temporary file sits beside the target so File.Replace stays on one volume. The GUID
         // keeps concurrent saves from sharing a name.
         string temp = file + "." + Guid.NewGuid().ToString("N") + ".tmp";
         try
         {
             // No byte-order mark is written.
-            File.WriteAllText(temp, json.Serialize(c), new UTF8Encoding(false));
+            File.WriteAllText(temp, json.Serialize(options), new UTF8Encoding(false));
             // File.Replace needs an existing target and keeps its previous contents as the backup.
             // A first save simply moves the temp file into place.
             if (File.Exists(file)) File.Replace(temp, file, Path.Combine(backup, "Sound-Option.ini"));
