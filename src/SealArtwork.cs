@@ -93,7 +93,7 @@ internal sealed class SealArtwork : IDisposable
         columnShine = new byte[width];
         for (int x = 0; x < width; x++)
         {
-            // Record only decorative metal columns once, then shade it every frame.
+            // Each column's decorative metal pixels are recorded once, then shaded every frame.
             columns[x] = buffer.Count;
             for (int i = x; i < pixels.Length; i += width)
             {
