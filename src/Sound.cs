@@ -105,6 +105,6 @@ internal static class BoardMixer
 {
     internal static Dictionary<string, object> ReadMix(string file)
     {
-        return new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(File.ReadAllText(file));
+        return ClientFiles.Json.Deserialize<Dictionary<string, object>>(File.ReadAllText(file));
     }
 }

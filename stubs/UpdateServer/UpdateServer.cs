@@ -12,7 +12,6 @@ using System.Net;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
-using System.Web.Script.Serialization;
 
 public static class UpdateServer
 {
@@ -63,7 +62,7 @@ public static class UpdateServer
             Directory.CreateDirectory(Path.GetDirectoryName(copy));
             File.Copy(file, copy, true);
         }
-        byte[] manifest = Encoding.UTF8.GetBytes(new JavaScriptSerializer().Serialize(new Dictionary<string, object> {
+        byte[] manifest = Encoding.UTF8.GetBytes(ClientFiles.Json.Serialize(new Dictionary<string, object> {
             { "realm", "GRAND MU X100" }, { "version", version }, { "files", files },
             { "baseFiles", baseFiles.Count == 0 ? null : baseFiles },
             { "coreFiles", coreFiles.Count == 0 ? null : coreFiles } }));
@@ -105,7 +104,7 @@ public static class UpdateServer
             string[] parts = name.Split('/');
             if (name == "stable.bin")
             {
-                body = Gzip(Encoding.UTF8.GetBytes(new JavaScriptSerializer().Serialize(new Dictionary<string, string> {
+                body = Gzip(Encoding.UTF8.GetBytes(ClientFiles.Json.Serialize(new Dictionary<string, string> {
                     { "manifest", Convert.ToBase64String(File.ReadAllBytes(Path.Combine(release, "stable.json"))) },
                     { "signature", File.ReadAllText(Path.Combine(release, "stable.sig")).Trim() } })));
                 string tag = "\"" + BitConverter.ToString(SHA256.Create().ComputeHash(body)).Replace("-", "") + "\"";
