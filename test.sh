@@ -12,6 +12,5 @@ if [ ${#missing[@]} -gt 0 ]; then
   DEBIAN_FRONTEND=noninteractive apt-get install -y --no-install-recommends "${missing[@]}"
 fi
 make -C stubs
-dotnet build stubs/UpdateServer
 export MONO_CONFIG="$PWD/stubs/build/mono-config"
 xvfb-run -a -s "-screen 0 1920x1080x24" dotnet test tests/DrareNix.Tests "$@"
